@@ -12,6 +12,8 @@ using System.Windows.Threading;
 using VMS.TPS.Common.Model.API;
 using VMS.TPS.Common.Model.Types;
 
+[assembly: ESAPIScript(IsWriteable = true)]
+
 namespace VMS.TPS
 {
     internal sealed class LatticeScene3D
@@ -1110,4 +1112,158 @@ namespace VMS.TPS
         }
     }
 
+    /// <summary>
+    /// Entry point that the planning system creates and calls: a panel of inputs beside the 3D
+    /// viewer. It keeps no field of a WPF type, so CreateLatticeStructure also runs without WPF.
+    /// </summary>
+    public class Script
+    {
+        public void Execute(ScriptContext context, Window window)
+        {
+            StructureSet structureSet = context.StructureSet;
+            List<Structure> structures = structureSet.Structures.Where(s => !s.IsEmpty).ToList();
+            Structure body = structures.FirstOrDefault(s => s.DicomType == "EXTERNAL");
+            LatticeScene3D scene = new LatticeScene3D();
+            IList<VVector> centers = new List<VVector>();
+            double centersRadius = 0;
+
+            ComboBox gtvBox = new ComboBox { ItemsSource = structures, DisplayMemberPath = "Id" };
+            TextBox radiusBox = new TextBox { Text = "7.5" }, spacingBox = new TextBox { Text = "30" },
+                marginBox = new TextBox { Text = "5" }, countBox = new TextBox { Text = "10" },
+                organMarginBox = new TextBox { Text = "5" };
+            ListBox organList = new ListBox
+            {
+                ItemsSource = structures.Where(s => s != body).ToList(), DisplayMemberPath = "Id",
+                SelectionMode = SelectionMode.Multiple, Height = 120
+            };
+            Button computeButton = new Button { Content = "Calcular esferas", Margin = new Thickness(0, 8, 0, 0) };
+            ListBox centerList = new ListBox { Height = 140 };
+            CheckBox marginGuideBox = new CheckBox { Content = "Guia de margen interno (margen + reserva CT)", Margin = new Thickness(0, 8, 0, 0) };
+            Slider bodyOpacity = new Slider { Minimum = 0.06, Maximum = 0.48, Value = 0.22 };
+            Button fitButton = new Button { Content = "Ajustar al cuerpo" }, resetButton = new Button { Content = "Restablecer vista" };
+            Button createButton = new Button { Content = "Crear estructura de esferas", Margin = new Thickness(0, 8, 0, 0) };
+            TextBlock status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+
+            Action updateMarginGuide = () =>
+            {
+                double margin;
+                if (!TryReadMm(marginBox.Text, out margin)) { status.Text = "Margen interno no valido."; return; }
+                scene.SetMarginGuide(gtvBox.SelectedItem as Structure,
+                    margin + LatticeGeometryEngine.CtGeometrySafetyReserveMm(structureSet.Image), marginGuideBox.IsChecked == true);
+            };
+            gtvBox.SelectionChanged += (s, e) =>
+            {
+                centers = new List<VVector>();
+                centerList.ItemsSource = null;
+                scene.ShowGtvOnly(gtvBox.SelectedItem as Structure);
+                updateMarginGuide();
+            };
+            organList.SelectionChanged += (s, e) => scene.SetAdditionalStructures(organList.SelectedItems.Cast<Structure>(), body);
+            computeButton.Click += (s, e) =>
+            {
+                Structure gtv = gtvBox.SelectedItem as Structure;
+                double radius, spacing, margin, organMargin;
+                int count;
+                if (gtv == null) { status.Text = "Seleccione un GTV."; return; }
+                if (!TryReadMm(radiusBox.Text, out radius) || !TryReadMm(spacingBox.Text, out spacing)
+                    || !TryReadMm(marginBox.Text, out margin) || !TryReadMm(organMarginBox.Text, out organMargin)
+                    || !int.TryParse(countBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
+                {
+                    status.Text = "Valor no valido: revise radio, separacion, margenes y numero de esferas.";
+                    return;
+                }
+                double reserve = LatticeGeometryEngine.CtGeometrySafetyReserveMm(structureSet.Image);
+                List<OrganExclusion> exclusions = organList.SelectedItems.Cast<Structure>().Where(o => o != gtv)
+                    .Select(o => new OrganExclusion { Organ = o, MarginMm = organMargin, Bounds = o.MeshGeometry.Bounds }).ToList();
+                LatticeGeometryEngine.PlacementResult result =
+                    LatticeGeometryEngine.FindCentersDetailed(gtv, radius, spacing, margin, count, reserve, exclusions);
+                centers = result.Centers;
+                centersRadius = radius;
+                scene.Show(gtv, centers, radius);
+                updateMarginGuide();
+                status.Text = result.Diagnostic;
+                centerList.ItemsSource = centers.Select((c, i) => string.Format(CultureInfo.InvariantCulture,
+                    "VS{0:D2}  ({1:F1}, {2:F1}, {3:F1}) mm", i + 1, c.x, c.y, c.z)).ToList();
+            };
+            centerList.SelectionChanged += (s, e) => scene.SelectVertex(centerList.SelectedIndex);
+            scene.VertexClicked += index => centerList.SelectedIndex = index;
+            scene.LayerStateChanged += (message, loading) => status.Text = message;
+            marginGuideBox.Checked += (s, e) => updateMarginGuide();
+            marginGuideBox.Unchecked += (s, e) => updateMarginGuide();
+            bodyOpacity.ValueChanged += (s, e) => scene.SetBodyOpacity(e.NewValue);
+            fitButton.Click += (s, e) => scene.FitBody();
+            resetButton.Click += (s, e) => scene.ResetCamera();
+            createButton.Click += (s, e) =>
+            {
+                try
+                {
+                    Structure created = CreateLatticeStructure(context.Patient, structureSet, centers, centersRadius);
+                    status.Text = "Estructura " + created.Id + " creada con " + centers.Count + " esferas.";
+                }
+                catch (Exception ex) { status.Text = "No se pudo crear la estructura: " + ex.Message; }
+            };
+
+            StackPanel panel = new StackPanel { Margin = new Thickness(10) };
+            AddLabeled(panel, "GTV", gtvBox);
+            AddLabeled(panel, "Radio de esfera (mm)", radiusBox);
+            AddLabeled(panel, "Separacion entre centros (mm)", spacingBox);
+            AddLabeled(panel, "Margen interno (mm)", marginBox);
+            AddLabeled(panel, "Numero de esferas", countBox);
+            AddLabeled(panel, "Organos protegidos", organList);
+            AddLabeled(panel, "Margen de organos (mm)", organMarginBox);
+            panel.Children.Add(computeButton);
+            AddLabeled(panel, "Esferas", centerList);
+            panel.Children.Add(marginGuideBox);
+            AddLabeled(panel, "Opacidad del cuerpo", bodyOpacity);
+            panel.Children.Add(fitButton);
+            panel.Children.Add(resetButton);
+            panel.Children.Add(createButton);
+            panel.Children.Add(status);
+
+            Grid viewer = new Grid { Background = new SolidColorBrush(Color.FromRgb(246, 248, 251)) };
+            scene.AxisWidget.HorizontalAlignment = HorizontalAlignment.Left;
+            scene.AxisWidget.VerticalAlignment = VerticalAlignment.Bottom;
+            viewer.Children.Add(scene.Viewport);
+            viewer.Children.Add(scene.VertexLabels);
+            viewer.Children.Add(scene.AxisWidget);
+            viewer.Children.Add(scene.InputLayer);
+            Grid root = new Grid();
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
+            root.ColumnDefinitions.Add(new ColumnDefinition());
+            root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            Grid.SetColumn(viewer, 1);
+            root.Children.Add(viewer);
+            window.Title = "LATTICE Optimizer v17";
+            window.Width = 1280; window.Height = 860;
+            window.Content = root;
+
+            scene.RequestInitialBodyFit();
+            scene.SetAdditionalStructures(new List<Structure>(), body);
+            gtvBox.SelectedItem = structures.FirstOrDefault(s => s.DicomType == "GTV");
+        }
+
+        /// <summary>
+        /// Writes each sphere as contours of one new structure. Its signature holds no WPF type, so
+        /// it runs without WPF.
+        /// </summary>
+        internal static Structure CreateLatticeStructure(Patient patient, StructureSet structureSet, IList<VVector> centers, double radius)
+        {
+            if (centers.Count == 0) throw new InvalidOperationException("Calcule las esferas antes de crear la estructura.");
+            patient.BeginModifications();
+            Structure lattice = structureSet.AddStructure("PTV", "LATTICE");
+            foreach (VVector center in centers) LatticeContourWriter.SphereContours(lattice, structureSet.Image, center, radius);
+            return lattice;
+        }
+
+        private static bool TryReadMm(string text, out double value)
+        {
+            return double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+
+        private static void AddLabeled(Panel panel, string label, UIElement control)
+        {
+            panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 2) });
+            panel.Children.Add(control);
+        }
+    }
 }
