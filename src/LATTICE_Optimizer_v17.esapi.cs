@@ -1123,6 +1123,7 @@ namespace VMS.TPS
             StructureSet structureSet = context.StructureSet;
             List<Structure> structures = structureSet.Structures.Where(s => !s.IsEmpty).ToList();
             Structure body = structures.FirstOrDefault(s => s.DicomType == "EXTERNAL");
+            double reserve = LatticeGeometryEngine.CtGeometrySafetyReserveMm(structureSet.Image);
             LatticeScene3D scene = new LatticeScene3D();
             IList<VVector> centers = new List<VVector>();
             double centersRadius = 0;
@@ -1148,8 +1149,7 @@ namespace VMS.TPS
             {
                 double margin;
                 if (!TryReadMm(marginBox.Text, out margin)) { status.Text = "Margen interno no valido."; return; }
-                scene.SetMarginGuide(gtvBox.SelectedItem as Structure,
-                    margin + LatticeGeometryEngine.CtGeometrySafetyReserveMm(structureSet.Image), marginGuideBox.IsChecked == true);
+                scene.SetMarginGuide(gtvBox.SelectedItem as Structure, margin + reserve, marginGuideBox.IsChecked == true);
             };
             gtvBox.SelectionChanged += (s, e) =>
             {
@@ -1172,7 +1172,6 @@ namespace VMS.TPS
                     status.Text = "Valor no valido: revise radio, separacion, margenes y numero de esferas.";
                     return;
                 }
-                double reserve = LatticeGeometryEngine.CtGeometrySafetyReserveMm(structureSet.Image);
                 List<OrganExclusion> exclusions = organList.SelectedItems.Cast<Structure>().Where(o => o != gtv)
                     .Select(o => new OrganExclusion { Organ = o, MarginMm = organMargin, Bounds = o.MeshGeometry.Bounds }).ToList();
                 LatticeGeometryEngine.PlacementResult result =

@@ -38,7 +38,7 @@ namespace VMS.TPS.Common.Model.API
             get
             {
                 var mesh = new MeshGeometry3D();
-                double half = Math.Abs(image.ZRes * image.ZDirection.z) / 2;
+                double half = Math.Abs(Step) / 2;
                 foreach (var plane in contours)
                     foreach (VVector[] contour in plane.Value)
                     {
@@ -67,7 +67,7 @@ namespace VMS.TPS.Common.Model.API
         public bool IsPointInsideSegment(VVector point)
         {
             List<VVector[]> plane;
-            int k = (int)Math.Round((point.z - image.Origin.z) / (image.ZRes * image.ZDirection.z));
+            int k = (int)Math.Round((point.z - image.Origin.z) / Step);
             if (!contours.TryGetValue(k, out plane)) return false;
             bool inside = false;
             foreach (VVector[] c in plane)
@@ -85,7 +85,10 @@ namespace VMS.TPS.Common.Model.API
             plane.Add(contour);
         }
 
-        private double PlaneZ(int k) { return image.Origin.z + k * image.ZRes * image.ZDirection.z; }
+        /// <summary>Signed distance between image planes, as the contour writer computes it.</summary>
+        private double Step { get { return image.ZRes * image.ZDirection.z; } }
+
+        private double PlaneZ(int k) { return image.Origin.z + k * Step; }
 
         private static void AddTriangle(MeshGeometry3D mesh, int a, int b, int c)
         {
