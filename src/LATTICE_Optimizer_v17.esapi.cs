@@ -497,6 +497,7 @@ namespace VMS.TPS
             bodyVisual.Content = null;
             anatomyVisual.Content = null;
             marginGuideGtv = null; marginGuideMm = -1; marginGuideVisible = false;
+            HideFloatingLabels();
             vertices.Clear();
             displayedCenters = null;
             displayedGtv = null;
@@ -703,7 +704,9 @@ namespace VMS.TPS
                         NotifyLayerState("GTV " + displayedGtv.Id + " · contornos " + names[step - 1]
                             + " (" + (step) + "/3)", true);
                         AddGtvContourAxis(gtvGroup, displayedGtv, origin, step - 1);
-                        gtvVisual.Content = gtvGroup;
+                        // During a drag the contours go to the saved slot, as the body does.
+                        if (fastNavigation) savedGtvModel = gtvGroup;
+                        else gtvVisual.Content = gtvGroup;
                     }
                     else if (step < 4 + organs.Count)
                     {
@@ -717,7 +720,8 @@ namespace VMS.TPS
                         AddNavigationGhost(navigationAnatomyGroup, organ, origin,
                             anatomyColor, 550);
                         navigationAnatomyModel = navigationAnatomyGroup;
-                        anatomyVisual.Content = anatomyGroup;
+                        if (fastNavigation) { savedAnatomyModel = anatomyGroup; navigationAnatomyVisual.Content = navigationAnatomyModel; }
+                        else anatomyVisual.Content = anatomyGroup;
                     }
                     else if (visibleBody != null)
                     {

@@ -134,7 +134,8 @@ namespace VMS.TPS
             // La profundidad de búsqueda es proporcional a la solicitud del
             // usuario, pero se acota para mantener el tiempo de Eclipse acotado.
             int plannableCapacity = Math.Max(16, Math.Min(350, budget * 3));
-            int exploreBudget = Math.Max(160, Math.Min(1500, budget * 16));
+            // The seed search's evaluations do not count against the growth budget.
+            int exploreBudget = result.Tested + Math.Max(160, Math.Min(1500, budget * 16));
             var positionGrid = new Dictionary<PositionCell, List<VVector>>();
             AddSpatial(positionGrid, seed.Value, spacing);
             double depthStep = Math.Max(2.0, spacing * 0.42);
