@@ -43,7 +43,7 @@ namespace VMS.TPS
         public readonly Grid InputLayer = new Grid { Background = Brushes.Transparent, Focusable = true };
         public readonly Canvas AxisWidget = new Canvas { Width = 140, Height = 148, IsHitTestVisible = false };
         public readonly Canvas VertexLabels = new Canvas { IsHitTestVisible = false };
-        private readonly ModelVisual3D visual = new ModelVisual3D();
+        private readonly ModelVisual3D sphereVisual = new ModelVisual3D();
         private readonly ModelVisual3D gtvVisual = new ModelVisual3D();
         private readonly ModelVisual3D marginGuideVisual = new ModelVisual3D();
         private double marginGuideMm = -1;
@@ -81,7 +81,7 @@ namespace VMS.TPS
         public LatticeScene3D()
         {
             Viewport.Camera = camera;
-            Viewport.Children.Add(visual);
+            Viewport.Children.Add(sphereVisual);
             Viewport.Children.Add(gtvVisual);
             Viewport.Children.Add(marginGuideVisual);
             Viewport.Children.Add(anatomyVisual);
@@ -374,13 +374,13 @@ namespace VMS.TPS
             Vector3D look = camera.LookDirection; look.Normalize();
             Vector3D right = Vector3D.CrossProduct(look, new Vector3D(0, 0, 1)); right.Normalize();
             Vector3D up = Vector3D.CrossProduct(right, look); up.Normalize();
-            // ty is the tangent of the horizontal half-angle. The click's X offset is scaled by ty
-            // and its Y offset by ty times height over width, so one pixel covers the same angle
-            // in both directions.
-            double ty = Math.Tan(camera.FieldOfView * Math.PI / 360.0);
-            double tx = ty * height / width;
-            double nx = (2.0 * pt.X / width - 1.0) * ty;
-            double ny = (1.0 - 2.0 * pt.Y / height) * tx;
+            // horizontalTangent is the tangent of the horizontal half-angle. The click's X offset
+            // is scaled by it and its Y offset by it times height over width, so one pixel covers
+            // the same angle in both directions.
+            double horizontalTangent = Math.Tan(camera.FieldOfView * Math.PI / 360.0);
+            double verticalTangent = horizontalTangent * height / width;
+            double nx = (2.0 * pt.X / width - 1.0) * horizontalTangent;
+            double ny = (1.0 - 2.0 * pt.Y / height) * verticalTangent;
             Vector3D rayDirection = look + right * nx + up * ny; rayDirection.Normalize();
             Point3D origin = new Point3D(
                 displayedGtv.CenterPoint.x, displayedGtv.CenterPoint.y,
@@ -491,7 +491,7 @@ namespace VMS.TPS
             navigationGtvVisual.Content = null;
             navigationAnatomyVisual.Content = null;
             navigationBodyVisual.Content = null;
-            visual.Content = null;
+            sphereVisual.Content = null;
             gtvVisual.Content = null;
             marginGuideVisual.Content = null;
             bodyVisual.Content = null;
@@ -516,7 +516,7 @@ namespace VMS.TPS
             selected = -1;
             vertices.Clear();
             displayedCenters = null;
-            visual.Content = null;
+            sphereVisual.Content = null;
             foreach (TextBlock label in cachedVertexLabels) label.Visibility = Visibility.Collapsed;
         }
 
@@ -629,21 +629,21 @@ namespace VMS.TPS
         private void RenderBodyOnly()
         {
             if (displayedGtv == null) return;
-            Model3DGroup b = new Model3DGroup();
-            b.Children.Add(new AmbientLight(Colors.White));
+            Model3DGroup bodyGroup = new Model3DGroup();
+            bodyGroup.Children.Add(new AmbientLight(Colors.White));
             Model3DGroup navigation = new Model3DGroup();
             navigation.Children.Add(new AmbientLight(Colors.White));
             if (visibleBody != null)
             {
-                Color s = Color.FromArgb((byte)Math.Round(bodyOpacity * 255), 38, 111, 175);
-                AddGhost(b, visibleBody, SceneOrigin(), s, 6000);
-                AddNavigationGhost(navigation, visibleBody, SceneOrigin(), s, 1100);
+                Color bodyColor = Color.FromArgb((byte)Math.Round(bodyOpacity * 255), 38, 111, 175);
+                AddGhost(bodyGroup, visibleBody, SceneOrigin(), bodyColor, 6000);
+                AddNavigationGhost(navigation, visibleBody, SceneOrigin(), bodyColor, 1100);
             }
             navigationBodyModel = visibleBody != null ? navigation : null;
             // During a drag the full body model goes to the saved slot so EndFastNavigation
             // restores the new one instead of the stale one.
-            if (fastNavigation) { savedBodyModel = b; navigationBodyVisual.Content = navigationBodyModel; }
-            else bodyVisual.Content = b;
+            if (fastNavigation) { savedBodyModel = bodyGroup; navigationBodyVisual.Content = navigationBodyModel; }
+            else bodyVisual.Content = bodyGroup;
             // The one-time body fit waits until a body mesh has actually been rendered, because
             // RequestInitialBodyFit may arrive before any layers are built.
             if (initialBodyFitPending && visibleBody != null)
@@ -775,7 +775,7 @@ namespace VMS.TPS
                 // Maps each sphere model back to its center index.
                 vertices[sphere] = i;
             }
-            visual.Content = group;
+            sphereVisual.Content = group;
             UpdateVertexLabels();
         }
 
@@ -1035,11 +1035,11 @@ namespace VMS.TPS
                 List<int> remapped = new List<int>();
                 for (int t = 0; t + 2 < original.TriangleIndices.Count; t += 3)
                 {
-                    int a = mapped[original.TriangleIndices[t]];
-                    int c = mapped[original.TriangleIndices[t + 1]];
-                    int d = mapped[original.TriangleIndices[t + 2]];
-                    if (a == c || c == d || a == d) continue;
-                    remapped.Add(a); remapped.Add(c); remapped.Add(d);
+                    int v0 = mapped[original.TriangleIndices[t]];
+                    int v1 = mapped[original.TriangleIndices[t + 1]];
+                    int v2 = mapped[original.TriangleIndices[t + 2]];
+                    if (v0 == v1 || v1 == v2 || v0 == v2) continue;
+                    remapped.Add(v0); remapped.Add(v1); remapped.Add(v2);
                 }
                 // If clustering removes every triangle, the original mesh is kept so the structure
                 // still shows.
