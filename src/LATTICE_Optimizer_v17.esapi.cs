@@ -341,7 +341,7 @@ namespace VMS.TPS
 
             for (int i = 0; i < displayedCenters.Count; i++)
             {
-                // Default UX: no labels next to every candidate. The clinician can
+                // No labels next to every candidate. The clinician can
                 // enlarge/locate the active insertion without cluttering the CT.
                 if (i != selected) continue;
                 VVector center = displayedCenters[i];
@@ -702,7 +702,7 @@ namespace VMS.TPS
                     {
                         string[] names = { "axiales", "coronales", "sagitales" };
                         NotifyLayerState("GTV " + displayedGtv.Id + " · contornos " + names[step - 1]
-                            + " (" + (step) + "/3)", true);
+                            + " (" + step + "/3)", true);
                         AddGtvContourAxis(gtvGroup, displayedGtv, origin, step - 1);
                         // During a drag the contours go to the saved slot, as the body does.
                         if (fastNavigation) savedGtvModel = gtvGroup;
@@ -711,7 +711,7 @@ namespace VMS.TPS
                     else if (step < 4 + organs.Count)
                     {
                         // Organ steps start at 4, so step 4 maps to organ 0.
-                        int organIndex = step - 1 - 3;
+                        int organIndex = step - 4;
                         Structure organ = organs[organIndex];
                         Color c = OrganPalette[organIndex % OrganPalette.Length];
                         NotifyLayerState("Preparando " + organ.Id + " · " + (step + 1) + "/" + total, true);
@@ -733,7 +733,7 @@ namespace VMS.TPS
                     // handlers start a newer rebuild.
                     if (revision != layerRevision) return;
                     if (step < total)
-                        Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, work);
+                        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, work);
                     else
                         NotifyLayerState("GTV visible · " + organs.Count + " OAR · visor listo", false);
                 }
@@ -745,7 +745,7 @@ namespace VMS.TPS
                     NotifyLayerState("Error representando GTV/OAR: " + ex.Message, false);
                 }
             };
-            Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, work);
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, work);
         }
 
         private void RenderSpheresOnly()
@@ -894,7 +894,7 @@ namespace VMS.TPS
             double min = axis == 0 ? bounds.X : axis == 1 ? bounds.Y : bounds.Z;
             double size = axis == 0 ? bounds.SizeX : axis == 1 ? bounds.SizeY : bounds.SizeZ;
             if (size <= 1e-6) return output;
-            // Policy: split equal parts through the real extent of the contour.
+            // Split equal parts through the real extent of the contour.
             double spacing = size / (numberOfSections + 1);
             double[] planes = new double[numberOfSections];
             for (int i=0;i<numberOfSections;i++) planes[i]=min+spacing*(i+1);

@@ -410,14 +410,14 @@ namespace VMS.TPS
             }
 
             // Respaldo numérico para mallas malas: muestreo interno volumétrico.
-            Rect3D b2 = mesh.Bounds;
+            Rect3D bounds = mesh.Bounds;
             // The grid step aims at about 50,000 samples and is never below 2 mm. For a 100 x 100
             // x 100 mm box: (1e6 / 50000)^(1/3) ≈ 2.71 mm.
-            double step = Math.Max(2.0, Math.Pow(Math.Max(1.0, b2.SizeX * b2.SizeY * b2.SizeZ) / 50000.0, 1.0 / 3.0));
+            double step = Math.Max(2.0, Math.Pow(Math.Max(1.0, bounds.SizeX * bounds.SizeY * bounds.SizeZ) / 50000.0, 1.0 / 3.0));
             double sx = 0, sy = 0, sz = 0; int n = 0;
-            for (double z = b2.Z + step / 2; z < b2.Z + b2.SizeZ; z += step)
-                for (double y = b2.Y + step / 2; y < b2.Y + b2.SizeY; y += step)
-                    for (double x = b2.X + step / 2; x < b2.X + b2.SizeX; x += step)
+            for (double z = bounds.Z + step / 2; z < bounds.Z + bounds.SizeZ; z += step)
+                for (double y = bounds.Y + step / 2; y < bounds.Y + bounds.SizeY; y += step)
+                    for (double x = bounds.X + step / 2; x < bounds.X + bounds.SizeX; x += step)
                     {
                         var p = new VVector(x, y, z);
                         if (gtv.IsPointInsideSegment(p)) { sx += x; sy += y; sz += z; n++; }
